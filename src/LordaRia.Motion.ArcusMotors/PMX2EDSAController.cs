@@ -418,12 +418,12 @@ namespace LORVARA.LordaRia.Motion.ArcusMotors
                 }
                 if (UnmanagedSend($"DO1", out res) && res != "")
                 {
-                    args.MotorsData[0].BrakeEngaged = res == "1";
+                    args.MotorsData[0].BrakeEngaged = res == "0";
                     res = "";
                 }
                 if (UnmanagedSend($"DO2", out res) && res != "")
                 {
-                    args.MotorsData[1].BrakeEngaged = res == "1";
+                    args.MotorsData[1].BrakeEngaged = res == "0";
                     res = "";
                 }
                 Task.Run(() =>
