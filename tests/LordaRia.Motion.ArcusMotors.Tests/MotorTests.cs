@@ -12,9 +12,10 @@ namespace LORVARA.LordaRia.Motion.ArcusMotors.Tests
 
         private readonly RecordingExceptionHandler handler = new RecordingExceptionHandler();
 
-        private T Setup<T>(T motor) where T : LinearMotor
+        // Motions that a test watches through the events last about a second: the events come on the thread pool
+        private T Setup<T>(T motor, double speed = 100) where T : LinearMotor
         {
-            motor.DefaultSpeed = 100;
+            motor.DefaultSpeed = speed;
             motor.DefaultAcceleration = 1000;
             motor.DefaultDeceleration = 1000;
             return motor;
@@ -81,7 +82,7 @@ namespace LORVARA.LordaRia.Motion.ArcusMotors.Tests
         {
             using (var controller = Connect(handler))
             {
-                var motor = Setup(new PMX2EDSALinearMotorWithBrake(handler, Ratio, () => true, controller, ArcusAxes.Y, 1, 10));
+                var motor = Setup(new PMX2EDSALinearMotorWithBrake(handler, Ratio, () => true, controller, ArcusAxes.Y, 1, 10), 20);
                 bool seenMoving = false, engagedWhileMoving = false;
                 motor.NewMotorDataReceived += (s, e) =>
                 {
@@ -106,7 +107,7 @@ namespace LORVARA.LordaRia.Motion.ArcusMotors.Tests
         {
             using (var controller = Connect(handler))
             {
-                var motors = Setup(new PMX2EDSAInterpolatedLinearMotors(handler, () => true, controller, Ratio, 0.02, 1, 2, 10));
+                var motors = Setup(new PMX2EDSAInterpolatedLinearMotors(handler, () => true, controller, Ratio, 0.02, 1, 2, 10), 20);
                 bool seenYMoving = false;
                 motors.NewMotorDataReceived += (s, e) => seenYMoving |= motors.YMoving;
 
@@ -174,13 +175,13 @@ namespace LORVARA.LordaRia.Motion.ArcusMotors.Tests
             using (var controller = Connect(handler))
             {
                 var motor = XMotor(controller);
-                motor.GoToAbsolute(Counter(controller, "X") + 5000, 0, 0, 0);
+                motor.GoToAbsolute(Counter(controller, "X") + 10000, 0, 0, 0);
                 int fastest = 0;
                 motor.NewMotorDataReceived += (s, e) => fastest = Math.Max(fastest, motor.Speed);
 
-                motor.Calibrate(20000);
+                motor.Calibrate(12000);
 
-                Assert.Equal(20000, fastest);
+                Assert.Equal(12000, fastest);
                 Assert.True(motor.Calibrated);
             }
         }

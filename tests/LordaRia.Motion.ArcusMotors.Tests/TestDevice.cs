@@ -6,7 +6,7 @@ using System.Threading;
 using Xunit;
 
 // The tests share the one simulated device of stubs/PerformaxCom: one at a time
-[assembly: CollectionBehavior(DisableTestParallelization = true)]
+[assembly: CollectionBehavior(CollectionBehavior.CollectionPerAssembly)]
 
 namespace LORVARA.LordaRia.Motion.ArcusMotors.Tests
 {
@@ -29,8 +29,12 @@ namespace LORVARA.LordaRia.Motion.ArcusMotors.Tests
 
         public static PMX2EDSAController Connect(IExceptionHandler handler)
         {
+            // The motors follow the device through the status events: the test starts once they flow
             var controller = new PMX2EDSAController(handler, Name);
+            bool received = false;
+            controller.NewRecordReceived += (s, e) => received = true;
             Assert.True(controller.Connect());
+            Assert.True(WaitUntil(() => received));
             return controller;
         }
 
