@@ -27,6 +27,13 @@ namespace LORVARA.LordaRia.Motion.ArcusMotors.Tests
     {
         public const string Name = "PMX2EDSA01";
 
+        static TestDevice()
+        {
+            // The controller raises its status events on the thread pool; the test host keeps some of its threads
+            // busy at start, which held the events back by up to a second on a loaded machine
+            ThreadPool.SetMinThreads(8, 8);
+        }
+
         public static PMX2EDSAController Connect(IExceptionHandler handler)
         {
             // The motors follow the device through the status events: the test starts once they flow
