@@ -28,6 +28,11 @@ namespace PMX2EDSAExample
 
             string[] names = PMX2EDSAController.GetConnectedControllersNames();
             Console.WriteLine("Controllers found: " + string.Join(", ", names));
+            if (names.Length == 0)
+            {
+                Console.WriteLine("No controller found");
+                return;
+            }
 
             using (var controller = new PMX2EDSAController(handler, names[0]))
             {

@@ -324,6 +324,11 @@ namespace LORVARA.LordaRia.Motion.ArcusMotors
 
         public bool Send(string command, out string response)
         {
+            if (!Connected)
+            {
+                response = "";
+                return false;
+            }
             int id = 0;
             lock (LockCommandQ)
             {
@@ -331,7 +336,7 @@ namespace LORVARA.LordaRia.Motion.ArcusMotors
             }
             var exe = CommandQ.Find(c => c.Id == id);
             var start = DateTime.Now;
-            while (!exe.CommandExecuted)
+            while (!exe.CommandExecuted && Connected)
             {
                 Thread.Sleep(50);
             }

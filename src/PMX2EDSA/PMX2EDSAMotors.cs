@@ -459,7 +459,7 @@ namespace LORVARA.LordaRia.Motion.ArcusMotors
                         
 
             // caution: guardian of the apocalypse!
-            if (!CanMotorMove())
+            if (!CanMotorMove() || StopRequested)
             {
                 CompleteMotion();
                 return;
@@ -534,10 +534,8 @@ namespace LORVARA.LordaRia.Motion.ArcusMotors
 
                 Jog(-(int)backSpeed, backAcceleration);
 
-                WaitForMotionCompleted();
-
                 // caution: guardian of the apocalypse!
-                if (!CanMotorMove())
+                if (!WaitForMotionCompleted() || !CanMotorMove())
                     return;
 
                 try

@@ -58,8 +58,15 @@ namespace LORVARA.LordaRia.Motion.ArcusMotors.Tests
         [Fact]
         public void RawCommandsReturnTheDevicesAnswers()
         {
-            using (var controller = Connect(handler))
+            // Sent while not connected, a command is refused at once and not kept for the connection
+            var controller = new PMX2EDSAController(handler, Name);
+            var unsent = Task.Run(() => controller.SendWithValue("PX", "777", out string none));
+            Assert.True(unsent.Wait(2000));
+            Assert.False(unsent.Result);
+            using (controller)
             {
+                Assert.True(controller.Connect());
+                Assert.NotEqual("777", Ask(controller, "PX"));
                 Assert.True(controller.SendWithValue("PX", "123", out string response));
                 Assert.Equal("OK", response);
                 Assert.True(controller.Send("P", ArcusAxes.X, out response));

@@ -1,5 +1,6 @@
 using System;
 using System.Threading;
+using System.Threading.Tasks;
 using Xunit;
 using static LORVARA.LordaRia.Motion.ArcusMotors.Tests.TestDevice;
 
@@ -29,6 +30,21 @@ namespace LORVARA.LordaRia.Motion.ArcusMotors.Tests
         private static int Counter(PMX2EDSAController controller, string axis)
         {
             return int.Parse(Ask(controller, "P" + axis));
+        }
+
+        // A stop while homing cancels it: the axis moves no more after the stop, and no origin is set
+        private static void AssertStopCancelsHoming(LinearMotor motor, PMX2EDSAController controller)
+        {
+            motor.GoToAbsolute(Counter(controller, "X") + 3000, 0, 0, 0);
+            int lowest = int.MaxValue;
+            motor.NewMotorDataReceived += (s, e) => lowest = Math.Min(lowest, motor.Position);
+            var homing = Task.Run(() => motor.Calibrate(2000));
+            Assert.True(WaitUntil(() => motor.Moving));
+            motor.Stop();
+            homing.Wait();
+            Thread.Sleep(300);
+            Assert.Equal(lowest, Counter(controller, "X"));
+            Assert.False(motor.Calibrated);
         }
 
         [Fact]
@@ -67,6 +83,7 @@ namespace LORVARA.LordaRia.Motion.ArcusMotors.Tests
             using (var controller = Connect(handler))
             {
                 var motor = XMotor(controller);
+                AssertStopCancelsHoming(motor, controller);
                 motor.Calibrate();
 
                 Assert.True(motor.Calibrated);
@@ -126,6 +143,7 @@ namespace LORVARA.LordaRia.Motion.ArcusMotors.Tests
             using (var controller = Connect(handler))
             {
                 var motors = Setup(new PMX2EDSAInterpolatedLinearMotors(handler, () => true, controller, Ratio, 0.02, 1, 2, 10));
+                AssertStopCancelsHoming(motors, controller);
                 motors.Calibrate();
 
                 Assert.True(motors.Calibrated);

@@ -427,7 +427,7 @@ namespace LORVARA.LordaRia.Motion.ArcusMotors
 
             GoToHomeSensor(backSpeed: backSpeed, homeSensorSpeed, backAcceleration, homeSensorAcceleration);
 
-            if (!CanMotorMove.Invoke())
+            if (!CanMotorMove.Invoke() || StopRequested)
             {
                 CompleteMotion();
                 return;
@@ -495,9 +495,8 @@ namespace LORVARA.LordaRia.Motion.ArcusMotors
             if (!Busy) Busy = true;
 
             Jog(speed: -(int)backSpeed, acceleration: backAcceleration);
-            WaitForMotionCompleted();
 
-            if(!CanMotorMove.Invoke())
+            if(!WaitForMotionCompleted() || !CanMotorMove.Invoke())
             {
                 return;
             }
