@@ -465,9 +465,9 @@ namespace LORVARA.LordaRia.Motion.ArcusMotors
             {
                 Name = name;
             }
-            if (UnmanagedSend("ID", out string name2))
+            if (UnmanagedSend("ID", out string model))
             {
-                Model = name2;
+                Model = model;
             }
             if (UnmanagedSend("MM", out string mm))
             {

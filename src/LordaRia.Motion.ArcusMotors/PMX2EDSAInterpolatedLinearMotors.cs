@@ -173,8 +173,8 @@ namespace LORVARA.LordaRia.Motion.ArcusMotors
                 bool res = false;
                 string sResponse = "";
 
-                var mm1 = ConvertToStepsY(ConvertToMM(steps));
-                var mm2 = ConvertToStepsY(ConvertToMM(Position));
+                var stepsY = ConvertToStepsY(ConvertToMM(steps));
+                var positionY = ConvertToStepsY(ConvertToMM(Position));
 
                 switch (Controller.MotionMode)
                 {
@@ -182,11 +182,11 @@ namespace LORVARA.LordaRia.Motion.ArcusMotors
                         {
                             while (sResponse != "OK" && retryCount < 3)
                             {
-                                res = Controller.Send($"I{steps}:{mm1}", out sResponse);
+                                res = Controller.Send($"I{steps}:{stepsY}", out sResponse);
 
                                 if (!res)
                                 {
-                                    Console.WriteLine($"Command sent I{steps}:{mm1} | FAILED | Response: {sResponse}");
+                                    Console.WriteLine($"Command sent I{steps}:{stepsY} | FAILED | Response: {sResponse}");
                                     break;
                                 }
 
@@ -213,11 +213,11 @@ namespace LORVARA.LordaRia.Motion.ArcusMotors
                         {
                             while (sResponse != "OK" && retryCount < 3)
                             {
-                                res = Controller.Send($"I{steps - Position}:{mm1 - mm2}", out sResponse);
+                                res = Controller.Send($"I{steps - Position}:{stepsY - positionY}", out sResponse);
 
                                 if (!res)
                                 {
-                                    Console.WriteLine($"Command sent I{steps - Position}:{mm1 - mm2} | FAILED | Response: {sResponse}");
+                                    Console.WriteLine($"Command sent I{steps - Position}:{stepsY - positionY} | FAILED | Response: {sResponse}");
                                     break;
                                 }
 
@@ -532,7 +532,7 @@ namespace LORVARA.LordaRia.Motion.ArcusMotors
                 bool res = false;
                 string sResponse = "";
 
-                var mm1 = ConvertToStepsY(ConvertToMM(Position));
+                var positionY = ConvertToStepsY(ConvertToMM(Position));
 
                 switch (Controller.MotionMode)
                 {
@@ -540,11 +540,11 @@ namespace LORVARA.LordaRia.Motion.ArcusMotors
                         {
                             while (sResponse != "OK" && retryCount < 3)
                             {
-                                res = Controller.Send($"I{Position + ConvertToSteps(GapHomeOriginX)}:{mm1 + ConvertToStepsY(GapHomeOriginY)}", out sResponse);
+                                res = Controller.Send($"I{Position + ConvertToSteps(GapHomeOriginX)}:{positionY + ConvertToStepsY(GapHomeOriginY)}", out sResponse);
 
                                 if (!res)
                                 {
-                                    Console.WriteLine($"Command sent I{Position + ConvertToSteps(GapHomeOriginX)}:{mm1 + ConvertToStepsY(GapHomeOriginY)} | FAILED | Response: {sResponse}");
+                                    Console.WriteLine($"Command sent I{Position + ConvertToSteps(GapHomeOriginX)}:{positionY + ConvertToStepsY(GapHomeOriginY)} | FAILED | Response: {sResponse}");
                                     break;
                                 }
 
