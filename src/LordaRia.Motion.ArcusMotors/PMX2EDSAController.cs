@@ -335,7 +335,6 @@ namespace LORVARA.LordaRia.Motion.ArcusMotors
                 id = CommandQ.AddCommand(new CommandWrapper(command));
             }
             var exe = CommandQ.Find(c => c.Id == id);
-            var start = DateTime.Now;
             while (!exe.CommandExecuted && Connected)
             {
                 Thread.Sleep(50);

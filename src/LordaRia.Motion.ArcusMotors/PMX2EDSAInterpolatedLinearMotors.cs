@@ -369,10 +369,10 @@ namespace LORVARA.LordaRia.Motion.ArcusMotors
                 Enable();
             }
 
-            uint backSpeed = (uint)(1);
-            uint homeSensorSpeed = (uint)(1);
-            uint backAcceleration = (uint)(1);
-            uint homeSensorAcceleration = (uint)(1);
+            uint backSpeed = 1;
+            uint homeSensorSpeed = 1;
+            uint backAcceleration = 1;
+            uint homeSensorAcceleration = 1;
 
             if (parameters == null || parameters.Length == 0)
             {
@@ -425,7 +425,7 @@ namespace LORVARA.LordaRia.Motion.ArcusMotors
                 }
             }
 
-            GoToHomeSensor(backSpeed: backSpeed, homeSensorSpeed, backAcceleration, homeSensorAcceleration);
+            GoToHomeSensor(backSpeed, homeSensorSpeed, backAcceleration, homeSensorAcceleration);
 
             if (!CanMotorMove.Invoke() || StopRequested)
             {
@@ -677,7 +677,7 @@ namespace LORVARA.LordaRia.Motion.ArcusMotors
             bool res = false;
             string sResponse = "";
 
-            res = Controller.SendWithValue("LSPD", LowSpeedStepX.ToString("0") ?? "", out sResponse);
+            res = Controller.SendWithValue("LSPD", LowSpeedStepX.ToString("0"), out sResponse);
             if (!res || sResponse != "OK")
             {
                 Console.WriteLine("Command sent: LSPD=" + LowSpeedStepX.ToString("0") + " | Unexpected response: " + sResponse);

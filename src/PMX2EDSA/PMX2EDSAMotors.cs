@@ -93,7 +93,7 @@ namespace LORVARA.LordaRia.Motion.ArcusMotors
         /// </summary>
         public override void Enable()
         {
-            bool resp = Controller.SendWithValue(string.Format("EO{0}", (int)Axis), "1", out string response);
+            Controller.SendWithValue(string.Format("EO{0}", (int)Axis), "1", out string response);
             
         }
 
@@ -103,7 +103,7 @@ namespace LORVARA.LordaRia.Motion.ArcusMotors
         /// </summary>
         public override void Reset()
         {
-            bool resp = Controller.Send("CLR", Axis, out string response);
+            Controller.Send("CLR", Axis, out string response);
         }
 
         /// <summary>
@@ -156,7 +156,7 @@ namespace LORVARA.LordaRia.Motion.ArcusMotors
         public override void StopImmediate()
         {
             this.StopRequested = true;
-            bool sent = Controller.Send("ABORT", Axis, out string response);
+            Controller.Send("ABORT", Axis, out string response);
 
             // sets flag to know it has stopped
             this.StopRequested = false;
@@ -481,8 +481,8 @@ namespace LORVARA.LordaRia.Motion.ArcusMotors
 
         public override void ChangeSpeed(int speed)
         {            
-            bool sent = Controller.SendWithValue("SSPDM", Axis, "3", out string resp);
-            sent = Controller.SendWithValue("SSPD", Axis, speed.ToString(), out resp);                        
+            Controller.SendWithValue("SSPDM", Axis, "3", out string resp);
+            Controller.SendWithValue("SSPD", Axis, speed.ToString(), out resp);                        
         }
 
         /// <summary>
