@@ -288,7 +288,7 @@ namespace LORVARA.LordaRia.Motion.ArcusMotors
 
         private bool UnmanagedSend(string command, out string response)
         {
-            if (command.Length > 64)
+            if (command.Length > PERFORMAX_CMD_RESPONSE_LENGTH)
             {
                 throw new ArgumentOutOfRangeException("command", "The command length cannot exceed 64 characters");
             }
